@@ -21,7 +21,7 @@ namespace GarreMex.Payment.Stripe
         /// <summary>
         /// Text file (hard path relative to exe)
         /// </summary>
-        public static readonly Cache<string, string> StaticFiles = new(fileName => File.ReadAllText(Path.Combine(Tools.ExeDirectory, fileName)));
+        public static readonly Cache<string, string> StaticFiles = new(fileName => System.IO.File.ReadAllText(Path.Combine(Tools.ExeDirectory, fileName)));
 
         /// <summary>
         /// The Stripe Client
