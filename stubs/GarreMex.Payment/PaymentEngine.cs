@@ -38,7 +38,7 @@ namespace GarreMex.Payment
         public decimal Amount;
         public string? Currency;
 
-        public override string ToString() => $"transaction {ID}: {State} {Amount} {Currency} ({ProviderCode} {TransactionID}, {Timestamp:u})";
+        public override string ToString() => $"transaction {ID}: {State} {Amount:0.00} {Currency} ({ProviderCode} {TransactionID}, {Timestamp:u})";
     }
 
     public class TransactionResult;
