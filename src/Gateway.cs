@@ -170,12 +170,14 @@ namespace GarreMex.Payment.Stripe
                         if (Monitor.Wait(lockObject, TimeSpan.FromSeconds(300)) == false)
                         {
                             Trace.WriteLine("timeout waiting for result for transaction " + id + " " + am);
+                            terminal.CancelPayment();
                         }
                         else
                         {
                             Trace.WriteLine("got lock pulse for transaction " + id + " " + am);
                         }
                     }
+                    terminal.OnTransaction = OnTransaction;
                 }
 
                 var responseObj = new
