@@ -38,7 +38,7 @@ namespace GarreMex.Payment.Stripe
         // provides transaction event to the payment engine
         public System.Action<TransactionInfo>? OnTransaction { private get; set; }
 
-        private readonly Dictionary<string, Terminal?> Terminals = new();
+        private readonly IDictionary<string, Terminal?> Terminals = new System.Collections.Concurrent.ConcurrentDictionary<string, Terminal?>();
 
         public override string ToString() => Name;
 
@@ -140,7 +140,7 @@ namespace GarreMex.Payment.Stripe
                 {
                     Trace.WriteLine($"no available terminal found for payment {id} with {am} {currency}");
                 }
-                else
+                else lock (terminal) // one payment at a time: the terminal holds one callback and one pending request
                 {
                     var lockObject = new object();
 

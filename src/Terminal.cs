@@ -160,6 +160,8 @@ public class Terminal
                             Location = location.Id
                         });
 
+                    case TerminalState.PaymentSuccess:
+                    case TerminalState.PaymentFail:
                     case TerminalState.Ready:
                         lock(LockObject)
                         {
@@ -321,6 +323,7 @@ public class Terminal
                     PaymentMethodTypes = new List<string> { "card_present" },
                     CaptureMethod = "manual",
                     Amount = 123,
+                    Currency = "usd",
                     UseStripeSdk = true
                     
                 });
@@ -364,6 +367,7 @@ public class Terminal
 
     internal void CancelPayment()
     {
+        CurrentPaymentRequest = null;
         if (CurrentPaymentIntent != null)
             SetState(TerminalState.CancelPayment);
     }
@@ -371,7 +375,17 @@ public class Terminal
     private bool CapturePaymentIntent(string id)
     {
         Trace.WriteLine("stripe capture payment intent " + id);
-        var resultIntent = new PaymentIntentService(_Client).Capture(id);
+        PaymentIntent resultIntent;
+        try
+        {
+            resultIntent = new PaymentIntentService(_Client).Capture(id);
+        }
+        catch (StripeException e)
+        {
+            // cannot be captured (canceled, expired, already captured): report the intent as it stands
+            Trace.WriteLine("stripe capture payment " + id + " failed: " + e.Message);
+            resultIntent = new PaymentIntentService(_Client).Get(id);
+        }
         Trace.WriteLine("stripe capture payment " + id + " result " + resultIntent.Status);
         Trace.WriteLine("stripe capture result details: " + JsonConvert.SerializeObject(resultIntent, Formatting.Indented));
 
@@ -434,7 +448,7 @@ public class Terminal
     {
         decimal amount;
 
-        decimal.TryParse(amountText, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out amount);
+        amount = decimal.Parse(amountText, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture);
         return amount;
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Text.Json.Nodes;
+using System.Threading.Tasks;
 using Xunit;
 using static GarreMex.Payment.Stripe.Tests.GatewayFixture;
 
@@ -34,6 +35,9 @@ public class TerminalTests(GatewayFixture app)
         var intent = IntentOf("A1");
         Assert.Equal((string?)intent["id"], (string?)answer["idtransaction"]);
         Assert.Equal(("succeeded", 500), ((string)intent["status"]!, (long)intent["amount_received"]!));
+
+        var atOnce = new[] { "A2", "A3" }.Select(id => Task.Run(() => PayViaTerminal(url, id))).ToArray();
+        Assert.All(atOnce, payment => Assert.True((bool)payment.Result["success"]!));
     }
 
     [Fact] // J9: the payer walks away
@@ -88,5 +92,12 @@ public class TerminalTests(GatewayFixture app)
         Status("readerfailed", "");
         WaitFor(() => device.Page.Contains("Error"));
         Assert.Equal("", device.Page.Split("<div class='message'>")[1].Split("</div>")[0]);
+
+        // the reader reports a capture for an intent that was canceled meanwhile
+        var intent = app.StandIn.Of("payment_intent").Single(i => (long)i["amount"]! == 725);
+        app.Http.PostAsync($"{app.StandIn.BaseUrl}/v1/payment_intents/{intent["id"]}/cancel", null).Wait();
+        Status("capture", (string)intent["id"]!);
+        WaitFor(() => device.Page.Contains("PaymentFail"));
+        Assert.StartsWith($"transaction {intent["metadata"]!["IDPayment"]}: Fail", app.Get(url + "return?id=" + intent["metadata"]!["IDPayment"]));
     }
 }
