@@ -32,7 +32,7 @@ namespace GarreMex.Payment.Stripe
         private static Config? _Default;
 
         /// <summary>
-        /// Default Config loading it new create its
+        /// Default config, loaded from its etc file or created there on first use
         /// </summary>
         internal static Config? Default
         {

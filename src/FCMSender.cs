@@ -15,7 +15,7 @@ namespace GarreMex.Payment.Stripe
 {
     public class FCMSender
     {
-        static FirebaseAdmin.Messaging.FirebaseMessaging Messaging;
+        static FirebaseMessaging Messaging;
 
         static FCMSender()
         {
@@ -35,8 +35,6 @@ namespace GarreMex.Payment.Stripe
             var app = FirebaseApp.Create(options);
 
             Messaging = FirebaseMessaging.GetMessaging(app);
-
-            return;
         }
 
         private static Message DataMessage(string toFCMToken, string message) => new()
@@ -54,7 +52,7 @@ namespace GarreMex.Payment.Stripe
         };
 
         /// <summary>
-        /// Post an FCM to to wake up the dormant mobile
+        /// Post an FCM to wake up the dormant mobile
         /// </summary>
         /// <param name="token">FCM token of the target device under wake</param>
         public static async Task WakeUp(string token)
@@ -62,9 +60,8 @@ namespace GarreMex.Payment.Stripe
             if (token != null)
             {
                 Trace.WriteLine("post fcm wakeup to " + token);
-                var response = await Messaging.SendAsync(DataMessage(token, "wakeup"));
+                await Messaging.SendAsync(DataMessage(token, "wakeup"));
             }
-            return;
         }
     }
 }

@@ -129,16 +129,16 @@ namespace GarreMex.Payment.Stripe
             if (request.CommandName == "payviaterminal")
             {
                 var id = request["id"];
-                var am = request["amount"];
+                var amountText = request["amount"];
                 var currency = request["currency"];
-                decimal amount = decimal.Parse(am, System.Globalization.CultureInfo.InvariantCulture);
+                decimal amount = decimal.Parse(amountText, System.Globalization.CultureInfo.InvariantCulture);
                 var terminal = Terminals.Values.FirstOrDefault();
                 string? idtrans = null;
                 DateTimeOffset timestamp = DateTimeOffset.UtcNow;
 
                 if(terminal == null)
                 {
-                    Trace.WriteLine($"no available terminal found for payment {id} with {am} {currency}");
+                    Trace.WriteLine($"no available terminal found for payment {id} with {amountText} {currency}");
                 }
                 else lock (terminal) // one payment at a time: the terminal holds one callback and one pending request
                 {
@@ -166,15 +166,15 @@ namespace GarreMex.Payment.Stripe
                     lock (lockObject)
                     {
                         terminal.StartPayment(id, amount, currency ?? "usd");
-                        Trace.WriteLine("starting to wait for lock pulse on transaction " + id + " "  + am);
+                        Trace.WriteLine("starting to wait for lock pulse on transaction " + id + " "  + amountText);
                         if (Monitor.Wait(lockObject, TimeSpan.FromSeconds(300)) == false)
                         {
-                            Trace.WriteLine("timeout waiting for result for transaction " + id + " " + am);
+                            Trace.WriteLine("timeout waiting for result for transaction " + id + " " + amountText);
                             terminal.CancelPayment();
                         }
                         else
                         {
-                            Trace.WriteLine("got lock pulse for transaction " + id + " " + am);
+                            Trace.WriteLine("got lock pulse for transaction " + id + " " + amountText);
                         }
                     }
                     terminal.OnTransaction = OnTransaction;
@@ -193,7 +193,7 @@ namespace GarreMex.Payment.Stripe
                 return new HttpResponse(result);
             }
 
-            var terminalNumber = request["terminal"];
+            var terminalNumber = request[Terminal.TerminalIDParam];
             if (terminalNumber != null)
             {
                 if(Terminals.TryGetValue(terminalNumber, out var terminal) == false)
@@ -226,17 +226,17 @@ namespace GarreMex.Payment.Stripe
                 if(session != null)
                 {
                     // Update Transaction values from handled Event
-                    var t = new TransactionInfo()
+                    var transaction = new TransactionInfo()
                     {
                         TransactionID = session.Id,
                         ID = session.ClientReferenceId,
                         ProviderCode = ProviderCode,
                         Timestamp = ev.Created,
                         State = session.PaymentStatus == "paid" ? TransactionState.Success : TransactionState.Fail,
-                        Amount = (decimal)session.AmountTotal!.Value / 100m,
+                        Amount = session.AmountTotal!.Value / 100m,
                         Currency = session.Currency!.ToUpper(),
                     };
-                    OnTransaction!(t);
+                    OnTransaction!(transaction);
                 }
 
                 return new HttpResponse("ok");
@@ -264,12 +264,12 @@ namespace GarreMex.Payment.Stripe
                 };
 
                 var webhooks = service.List(options).ToArray();
-                var exists = webhooks.FirstOrDefault(h => h.Url == url);
+                var existing = webhooks.FirstOrDefault(h => h.Url == url);
 
-                if (exists != null)
+                if (existing != null)
                 {
                     RegisteredWebhookUrl = url;
-                    Trace.WriteLine("stripe: existing webhook " + exists.Id + " for " + url);
+                    Trace.WriteLine("stripe: existing webhook " + existing.Id + " for " + url);
                     return;
                 }
 
@@ -280,13 +280,13 @@ namespace GarreMex.Payment.Stripe
                 }
 
                 // create new webhook for requested callback URL
-                var wh2 = service.Create(new WebhookEndpointCreateOptions()
+                var newWebhook = service.Create(new WebhookEndpointCreateOptions()
                 {
                     EnabledEvents = ["*"],
                     Url = url
                 });
 
-                Trace.WriteLine("stripe: new webhook " + wh2.Id + " for " + url);
+                Trace.WriteLine("stripe: new webhook " + newWebhook.Id + " for " + url);
                 RegisteredWebhookUrl = url;
             }
         }

@@ -18,9 +18,9 @@ namespace GarreMex.Payment.Stripe;
 public class Terminal
 {
     //amounts are in cents
-    public Terminal(string iD, StripeClient client)
+    public Terminal(string id, StripeClient client)
     {
-        ID = iD;
+        ID = id;
         _Client = client;
         
     }
@@ -285,12 +285,12 @@ public class Terminal
             {
                 var readerInfo = request.ContentText;
                 Trace.WriteLine("readers: " + readerInfo);
-                var readers2 = JsonConvert.DeserializeObject<CardReader[]>(readerInfo);
+                var readers = JsonConvert.DeserializeObject<CardReader[]>(readerInfo);
                 if (State == TerminalState.WaitingForReaders)
                 {
-                    var validReaders = readers2.Where(r => r.ID.StartsWith("STRM")).ToArray();
+                    var validReaders = readers.Where(r => r.ID.StartsWith("STRM")).ToArray();
                     if (validReaders.Length == 0)
-                        validReaders = readers2.Where(r => r.ID.StartsWith("CHB20SIM")).ToArray();
+                        validReaders = readers.Where(r => r.ID.StartsWith("CHB20SIM")).ToArray();
 
                     Readers = validReaders;
 
@@ -318,7 +318,7 @@ public class Terminal
             case "_createintent":
                 //create intent for testing
                 var svc = new PaymentIntentService(_Client);
-                var intent = svc.Create(new PaymentIntentCreateOptions
+                svc.Create(new PaymentIntentCreateOptions
                 {
                     PaymentMethodTypes = new List<string> { "card_present" },
                     CaptureMethod = "manual",
@@ -349,7 +349,7 @@ public class Terminal
         }
     }
 
-    private ACL.Net.HttpResponse GetCommandResponse<T>(string command, T result)
+    private HttpResponse GetCommandResponse<T>(string command, T result)
         where T : class 
         => GetResponse(new Command(command, result == null ? null : JsonConvert.SerializeObject(result), RootURL + "&v=" + UIVersion.ToString()));
 
@@ -357,11 +357,11 @@ public class Terminal
 
     private static HttpResponse GetResponse<T>(T result, bool traceContent = true)
     {
-        var UTF8Test = JsonConvert.SerializeObject(result);
+        var json = JsonConvert.SerializeObject(result);
         if (traceContent)
-            Trace.WriteLine("response: " + UTF8Test);
+            Trace.WriteLine("response: " + json);
 
-        return new HttpResponse(UTF8Test);
+        return new HttpResponse(json);
     }
 
 
@@ -440,16 +440,12 @@ public class Terminal
         var service = new LocationService(_Client);
         var locations = service.List();
 
-        var nonDeletedLocations = locations.FirstOrDefault(l => !(l.Deleted ?? false));
-        return nonDeletedLocations;
+        return locations.FirstOrDefault(l => !(l.Deleted ?? false));
     }
 
     private static decimal DecimalFromString(string amountText)
     {
-        decimal amount;
-
-        amount = decimal.Parse(amountText, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture);
-        return amount;
+        return decimal.Parse(amountText, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture);
     }
 
     private static string CSS => _CSS ?? (_CSS = Gateway.StaticFiles["terminal.css"]);
@@ -464,7 +460,7 @@ public class Terminal
 
     private string RenderUI()
     {
-        var result =
+        return
             $@"
 <html>
 <head>
@@ -479,7 +475,6 @@ public class Terminal
 {(CanAcceptManualPayment ? ManualPaymentForm : null)}
 </body>
 </html>";
-        return result;
     }
 
     private static string StateImage(TerminalState state)
