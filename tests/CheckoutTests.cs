@@ -11,7 +11,7 @@ public class CheckoutTests(GatewayFixture app)
 {
     HttpResponseMessage Pay(string url, string amount) => app.Http.GetAsync(url + $"pay?amount={amount}&currency=usd").Result;
 
-    [Fact] // J3
+    [Fact]
     public void PayRegistersTheWebhookAndForwardsToACheckoutSession()
     {
         var url = app.StartProgram();
@@ -28,7 +28,7 @@ public class CheckoutTests(GatewayFixture app)
         Assert.Equal([url + "stripe/"], app.StandIn.Of("webhook_endpoint").Select(e => (string)e["url"]!));
     }
 
-    [Theory] // J4
+    [Theory]
     [InlineData("pay", "Success 12.50 USD")]
     [InlineData("cancel", "Fail 12.50 USD")]
     public void CheckoutResultReachesTheEngine(string choice, string transaction)

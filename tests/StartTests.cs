@@ -7,7 +7,7 @@ namespace GarreMex.Payment.Stripe.Tests;
 [Collection("gateway")]
 public class StartTests(GatewayFixture app)
 {
-    [Fact] // J1, J5
+    [Fact]
     public void ListenerServesStaticFilesWithTheirMimeType()
     {
         var response = app.Http.GetAsync(app.Url + "stripe/icon-success.svg").Result;
@@ -16,7 +16,7 @@ public class StartTests(GatewayFixture app)
         Assert.Equal("text/css", app.Http.GetAsync(app.Url + "stripe/terminal.css").Result.Content.Headers.ContentType!.MediaType);
     }
 
-    [Fact] // J2
+    [Fact]
     public void ConfigIsCreatedWithDefaultsThenReadBack()
     {
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + "/Stripe.json");

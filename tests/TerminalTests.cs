@@ -18,7 +18,7 @@ public class TerminalTests(GatewayFixture app)
     JsonObject IntentOf(string idPayment) =>
         app.StandIn.Of("payment_intent").Single(i => (string?)i["metadata"]!["IDPayment"] == idPayment);
 
-    [Fact] // J6, J9
+    [Fact]
     public void PayViaTerminalRunsOnTheWokenDevice()
     {
         var url = app.StartProgram();
@@ -40,7 +40,7 @@ public class TerminalTests(GatewayFixture app)
         Assert.All(atOnce, payment => Assert.True((bool)payment.Result["success"]!));
     }
 
-    [Fact] // J9: the payer walks away
+    [Fact] // the payer walks away
     public void AbandonedPaymentIsCanceledAfterTheWait()
     {
         Assert.False((bool)JsonNode.Parse(app.AbandonedPayment.Result)!["success"]!);
@@ -48,7 +48,7 @@ public class TerminalTests(GatewayFixture app)
         WaitFor(() => app.Get(app.AbandonedUrl + "return?id=GONE").StartsWith("transaction GONE: Fail"));
     }
 
-    [Fact] // J8
+    [Fact]
     public void ManualPaymentReachesTheEngine()
     {
         var url = app.StartProgram();
@@ -62,7 +62,7 @@ public class TerminalTests(GatewayFixture app)
         Assert.StartsWith($"transaction {id}: Success 8.40 USD", app.Get(url + "return?id=" + id));
     }
 
-    [Fact] // J7, J10
+    [Fact]
     public void ScreenFollowsTheTerminalStateAndEvents()
     {
         var url = app.StartProgram();
